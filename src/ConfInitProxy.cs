@@ -120,7 +120,7 @@ namespace Villain
                             // short, so the Invoke below fails and only that entry is dropped.
                             ctorArgs.Add(rhs.ToObject(prop.ParameterType));
                         }
-                        catch (ArgumentException e)
+                        catch (Exception e)
                         {
                             MelonLogger.Warning($"Mismatched field type at field({prop.Name}) at item(id: {id}) at {conf.confName}\ncause by {e}");
                         }

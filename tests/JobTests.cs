@@ -47,10 +47,12 @@ namespace Villain
         public void AddBuildsNewEntriesAndDropsBadOnes()
         {
             var (output, _) = Run("[{ \"id\": 5, \"name\": \"Mage\", \"hp\": 60, \"speed\": 1.75 },"
-                + " { \"id\": 6, \"name\": \"NoSpeed\", \"hp\": 60 }, { \"id\": 7, \"name\": \"Array\", \"hp\": [1], \"speed\": 1 }]");
+                + " { \"id\": 6, \"name\": \"NoSpeed\", \"hp\": 60 }, { \"id\": 7, \"name\": \"Array\", \"hp\": [1], \"speed\": 1 },"
+                + " { \"id\": 8, \"name\": \"Text\", \"hp\": \"many\", \"speed\": 1 }]");
             Assert.Contains("Hero id=5 name=Mage hp=60 speed=1.75", output);
             Assert.Contains("Mismatched field count at item(id: 6)", output);
             Assert.Contains("Mismatched field type at field(hp) at item(id: 7)", output);
+            Assert.Contains("Mismatched field type at field(hp) at item(id: 8)", output);
             Assert.DoesNotContain("Hero id=6", output);
             Assert.DoesNotContain("Hero id=7", output);
         }
