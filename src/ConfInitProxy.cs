@@ -42,7 +42,7 @@ namespace Villain
             if (!Config.Patches.TryGetValue(conf.confName, out var patchItems))
                 return;
 
-            HashSet<int> loadded = new();
+            HashSet<int> loaded = new();
             // Entries already present are changed in place; each patched id is recorded so only
             // the ids left over get built as new entries.
             foreach (var nativeItem in conf.allConfBase)
@@ -62,12 +62,12 @@ namespace Villain
                     var item = Il2CppHelper.Il2CppObjectPtrToIl2CppObjectByType(nativeItem.Pointer, itemType)
                         as ConfBaseItem;
                     ModifyItemFieldByPatchItem(item, fields, patchItems[id], conf, id);
-                    loadded.Add(id);
+                    loaded.Add(id);
                 }
             }
 
             // `Where` will return a query lazily, `ToDictionary` will consume the lazy query
-            var newItems = patchItems.Where(p => !loadded.Contains(p.Key)).ToDictionary(pa => pa.Key, pb => pb.Value);
+            var newItems = patchItems.Where(p => !loaded.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
             // This count is taken before the new entries are added, so it holds only the entries
             // the game loaded.
             var oldConfItems = conf.allConfBase.Count;
