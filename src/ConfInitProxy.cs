@@ -93,11 +93,10 @@ namespace Villain
             var constructed = new List<ConfBaseItem>();
             foreach (var pair in customItems)
             {
-                var patchID = pair.Key;
                 var customSrc = pair.Value;
                 var ctor = GetItemCorrectConstructor(itemType);
                 var ctorParams = ctor.GetParameters();
-                var id = patchID;
+                var id = pair.Key;
                 List<object> ctorArgs = new()
                 {
                     // NOTE: The first element MUST be id!
@@ -187,7 +186,7 @@ namespace Villain
                 var fieldName = kv.Key;
                 // Fields in a patch are applied in the order they appear, and a field name not
                 // declared on the item is only logged.
-                var rhs = (kv.Value ?? throw new Exception($"{fieldName}'s Value can't be null"));
+                var rhs = kv.Value ?? throw new Exception($"{fieldName}'s Value can't be null");
                 MelonDebug.Msg($"`{conf.confName}[{id}]`.{fieldName} = {rhs}");
                 var field = itemFields.FirstOrDefault(f => f.Name == fieldName);
                 if (field == null)
